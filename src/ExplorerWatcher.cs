@@ -21,8 +21,8 @@ namespace WondersWallpaper
             // created again, as after Explorer restarts.
             msg = RegisterWindowMessage("TaskbarCreated");
             // An empty CreateParams gives a hidden top-level window, which is enough to receive
-            // that broadcast.
-            CreateHandle(new CreateParams());
+            // that broadcast. The caption is set only because Mono cannot create a window without one.
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         protected override void WndProc(ref Message m)
