@@ -113,6 +113,19 @@ namespace WondersWallpaper.Tests
             Assert.Equal(1, Sent("setAudioPaused(false)"));
         }
 
+        [Fact]
+        public void ShowOnAllDisplays_RebuildsForOneOrAllAndSaves()
+        {
+            var app = Start();
+            Assert.True(Screen.AllScreens.Length > 1, "The test command gives Xvfb two screens.");
+
+            Click(app, "Show on all displays");
+            Assert.True(Assert.Single(Forms(app)).Display.Primary);
+            Assert.False(Settings.Load().AllDisplays);
+            Click(app, "Show on all displays");
+            Assert.Equal(Screen.AllScreens.Length, Forms(app).Count);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
