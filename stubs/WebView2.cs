@@ -60,7 +60,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
-        public string LastScript { get; private set; }
+        internal string LastScript { get; private set; }
 
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 
