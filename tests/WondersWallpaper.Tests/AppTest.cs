@@ -49,6 +49,12 @@ namespace WondersWallpaper.Tests
         protected static string LogFile { get { return Path.Combine(Settings.Folder, "log.txt"); } }
         protected static string ForegroundFile { get { return Path.Combine(Settings.Folder, "foreground.txt"); } }
 
+        // Makes a window of that class, rectangle and state the foreground window, for the desktop stand-in.
+        protected static void Foreground(string cls, System.Drawing.Rectangle r, string state)
+        {
+            File.WriteAllText(ForegroundFile, cls + " " + r.Left + " " + r.Top + " " + r.Right + " " + r.Bottom + " " + state);
+        }
+
         private protected static void Saved(Action<Settings> change)
         {
             var s = new Settings();

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -40,8 +39,7 @@ namespace WondersWallpaper.Tests
         public void IsScreenCovered_ByAVisibleWindowOverNearlyAllOfIt(string cls, int percent, string state, bool covered)
         {
             var b = Screen.PrimaryScreen.Bounds;
-            File.WriteAllText(ForegroundFile, cls + " " + b.Left + " " + b.Top + " " + b.Right + " "
-                + (b.Top + (int)Math.Ceiling(b.Height * percent / 100.0)) + " " + state);
+            Foreground(cls, new System.Drawing.Rectangle(b.X, b.Y, b.Width, (int)Math.Ceiling(b.Height * percent / 100.0)), state);
 
             Assert.Equal(covered, Desktop.IsScreenCovered(b));
         }

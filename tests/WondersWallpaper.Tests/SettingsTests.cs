@@ -8,22 +8,23 @@ namespace WondersWallpaper.Tests
 {
     public class SettingsTests : AppTest
     {
+        private static object[] Values(Settings l)
+        {
+            return new object[] { l.Scene, l.FollowClock, l.Hour, l.Volume, l.Fps, l.AllDisplays, l.PauseWhenCovered };
+        }
+
         [Fact]
         public void SaveThenLoad_KeepsEveryValue()
         {
             Saved(s => { s.Scene = "petra"; s.FollowClock = false; s.Hour = 6.2; s.Volume = 0.7; s.Fps = 60; s.AllDisplays = false; s.PauseWhenCovered = false; });
 
-            var l = Settings.Load();
-            Assert.Equal(new object[] { "petra", false, 6.2, 0.7, 60, false, false },
-                new object[] { l.Scene, l.FollowClock, l.Hour, l.Volume, l.Fps, l.AllDisplays, l.PauseWhenCovered });
+            Assert.Equal(new object[] { "petra", false, 6.2, 0.7, 60, false, false }, Values(Settings.Load()));
         }
 
         [Fact]
         public void Load_WithoutAFile_GivesTheDefaults()
         {
-            var l = Settings.Load();
-            Assert.Equal(new object[] { "taj-mahal", true, 17.3, 0.35, 30, true, true },
-                new object[] { l.Scene, l.FollowClock, l.Hour, l.Volume, l.Fps, l.AllDisplays, l.PauseWhenCovered });
+            Assert.Equal(new object[] { "taj-mahal", true, 17.3, 0.35, 30, true, true }, Values(Settings.Load()));
         }
 
         [Fact]

@@ -132,8 +132,7 @@ namespace WondersWallpaper.Tests
         public void CoverTimer_PausesUnderAMaximisedWindow_OnlyWithTheItemOn(bool pauseWhenCovered)
         {
             Saved(s => s.PauseWhenCovered = pauseWhenCovered);
-            var b = Screen.PrimaryScreen.Bounds;
-            File.WriteAllText(ForegroundFile, "Notepad " + b.Left + " " + b.Top + " " + b.Right + " " + b.Bottom + " maximized");
+            Foreground("Notepad", Screen.PrimaryScreen.Bounds, "maximized");
             Start();
 
             Pump(1500);
