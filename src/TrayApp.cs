@@ -43,6 +43,7 @@ namespace WondersWallpaper
         private readonly Timer coverTimer = new Timer { Interval = 1000 };
         private readonly Timer audioTimer = new Timer { Interval = 500 };
         private readonly ExplorerWatcher watcher;
+        private Font titleFont;
 
         public TrayApp()
         {
@@ -160,19 +161,25 @@ namespace WondersWallpaper
                 {
                     f.PausedState = want;          // only send it when it changes
                     f.Call("setPaused(" + (want ? "true" : "false") + ")");
-                    // Audio follows only the manual pause, not covering, and only on the first
-                    // window.
-                    if (forms.IndexOf(f) == 0) f.Call("setAudioPaused(" + (S.Paused ? "true" : "false") + ")");
+                }
+                // Audio follows only the manual pause, not covering, and only on the first
+                // window; it is sent when that pause changes, even while the screen stays covered.
+                if (forms.IndexOf(f) == 0 && S.Paused != f.AudioPausedState)
+                {
+                    f.AudioPausedState = S.Paused;
+                    f.Call("setAudioPaused(" + (S.Paused ? "true" : "false") + ")");
                 }
             }
         }
 
         private void BuildMenu()
         {
+            // The old items are disposed with their submenus; the title's bold font is made once.
+            foreach (var old in menu.Items.Cast<ToolStripItem>().ToArray()) old.Dispose();
             menu.Items.Clear();
             // The constructor guarantees S.Scene is in Scenes, so First() finds it.
             var current = Scenes.First(s => s.id == S.Scene);
-            menu.Items.Add(new ToolStripMenuItem(current.name) { Enabled = false, Font = new Font(menu.Font, FontStyle.Bold) });
+            menu.Items.Add(new ToolStripMenuItem(current.name) { Enabled = false, Font = titleFont ?? (titleFont = new Font(menu.Font, FontStyle.Bold)) });
             menu.Items.Add(Item("Next scene", false, () =>
             {
                 int i = Array.FindIndex(Scenes, s => s.id == S.Scene);

@@ -18,8 +18,8 @@ namespace WondersWallpaper
         private string pendingUrl;
         private static Task<CoreWebView2Environment> envTask;
 
-        // Session-only paused state of this window; cleared whenever a scene is loaded.
-        public bool PausedState;
+        // Session-only paused state of this window and of its music; cleared whenever a scene is loaded.
+        public bool PausedState, AudioPausedState;
 
         public WallpaperForm(Screen display)
         {
@@ -128,7 +128,7 @@ namespace WondersWallpaper
         public void LoadScene(string url)
         {
             // A newly loaded scene starts playing; the paused state does not carry over.
-            PausedState = false;
+            PausedState = AudioPausedState = false;
             // Before the view is ready, only the last URL is kept.
             if (ready) web.CoreWebView2.Navigate(url);
             else pendingUrl = url;

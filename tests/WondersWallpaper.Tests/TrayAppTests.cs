@@ -100,7 +100,7 @@ namespace WondersWallpaper.Tests
         }
 
         [Fact]
-        public void PauseAndResume_EveryWindowAndTheMusic()
+        public void PauseAndResume_EveryWindowAndTheMusic_EvenWhileCovered()
         {
             var app = Start();
             int windows = Forms(app).Count;
@@ -111,6 +111,14 @@ namespace WondersWallpaper.Tests
             Click(app, "Resume");
             Assert.Equal(windows, Sent("setPaused(false)"));
             Assert.Equal(1, Sent("setAudioPaused(false)"));
+
+            // The covered scene stays paused, but the music still follows Pause and Resume.
+            Foreground("Notepad", Screen.PrimaryScreen.Bounds, "maximized");
+            Pump(1500);
+            Click(app, "Pause");
+            Assert.Equal(2, Sent("setAudioPaused(true)"));
+            Click(app, "Resume");
+            Assert.Equal(2, Sent("setAudioPaused(false)"));
         }
 
         [Fact]
