@@ -20,6 +20,7 @@ namespace WondersWallpaper.Tests
     public abstract class AppTest : IDisposable
     {
         protected const string Wallpaper = "/tmp/wonders-wallpaper-tests.jpg";
+        protected const string Address = "https://scenes.wonders.local/";
         protected readonly StringWriter Output = new StringWriter();
         private readonly TextWriter console = Console.Out;
         private TrayApp app;

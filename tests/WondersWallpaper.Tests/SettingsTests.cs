@@ -44,7 +44,7 @@ namespace WondersWallpaper.Tests
         {
             Saved(s => s.Scene = "atlantis");
 
-            Assert.All(Forms(Start()), f => Assert.StartsWith("https://scenes.wonders.local/taj-mahal/", Source(f)));
+            Assert.All(Forms(Start()), f => Assert.StartsWith(Address + "taj-mahal/", Source(f)));
         }
 
         [Theory]

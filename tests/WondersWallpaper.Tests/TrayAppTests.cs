@@ -12,8 +12,6 @@ namespace WondersWallpaper.Tests
 {
     public class TrayAppTests : AppTest
     {
-        private const string Address = "https://scenes.wonders.local/";
-
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern uint RegisterWindowMessage(string s);
 
