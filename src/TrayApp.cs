@@ -36,7 +36,7 @@ namespace WondersWallpaper
             ("Off", 0.0), ("Quiet", 0.2), ("Medium", 0.4), ("Loud", 0.7),
         };
 
-        private readonly Settings S;
+        private readonly Settings settings;
         private readonly NotifyIcon icon;
         private readonly ContextMenuStrip menu = new ContextMenuStrip();
         private readonly List<WallpaperForm> forms = new List<WallpaperForm>();
@@ -49,10 +49,10 @@ namespace WondersWallpaper
         {
             // True the first time it runs: no settings.txt yet. This only decides whether to show the welcome tip.
             bool firstRun = !System.IO.File.Exists(System.IO.Path.Combine(Settings.Folder, "settings.txt"));
-            S = Settings.Load();
+            settings = Settings.Load();
             // A saved id not in this list falls back to the first scene; otherwise First() in
             // BuildMenu would throw.
-            if (Array.FindIndex(Scenes, s => s.id == S.Scene) < 0) S.Scene = Scenes[0].id;
+            if (Array.FindIndex(Scenes, s => s.id == settings.Scene) < 0) settings.Scene = Scenes[0].id;
 
             // The menu is rebuilt on every open, so check marks and the startup state are current.
             menu.Opening += (s, e) => { BuildMenu(); e.Cancel = false; };
@@ -90,7 +90,7 @@ namespace WondersWallpaper
 
             if (firstRun)
             {
-                S.Save();
+                settings.Save();
                 icon.ShowBalloonTip(8000, "Wonders Wallpaper is running",
                     "Click its icon in the taskbar corner to choose a scene, the time of day and the music.",
                     ToolTipIcon.Info);
@@ -108,7 +108,7 @@ namespace WondersWallpaper
         {
             // Primary first, so forms[0] is the primary display, the one window with music.
             var screens = Screen.AllScreens.OrderByDescending(s => s.Primary).ToList();
-            if (!S.AllDisplays) screens = screens.Take(1).ToList();
+            if (!settings.AllDisplays) screens = screens.Take(1).ToList();
             foreach (var scr in screens)
             {
                 var form = new WallpaperForm(scr);
@@ -132,12 +132,12 @@ namespace WondersWallpaper
         {
             var ci = CultureInfo.InvariantCulture;
             // -1 tells the page to follow the clock, the same value setHour(-1) sends.
-            double hour = S.FollowClock ? -1 : S.Hour;
-            bool audible = withMusic && S.Volume > 0.001;
+            double hour = settings.FollowClock ? -1 : settings.Hour;
+            bool audible = withMusic && settings.Volume > 0.001;
             // Numbers use the invariant culture, so 0.2 never becomes "0,2" in the URL.
-            return "https://scenes.wonders.local/" + S.Scene +
-                "/scene.html?mode=live&fps=" + S.Fps + "&speed=1&hour=" + hour.ToString(ci) +
-                "&audio=" + (audible ? "1" : "0") + "&vol=" + S.Volume.ToString(ci);
+            return "https://scenes.wonders.local/" + settings.Scene +
+                "/scene.html?mode=live&fps=" + settings.Fps + "&speed=1&hour=" + hour.ToString(ci) +
+                "&audio=" + (audible ? "1" : "0") + "&vol=" + settings.Volume.ToString(ci);
         }
 
         private void LoadAll()
@@ -156,7 +156,7 @@ namespace WondersWallpaper
             {
                 // A manual pause overrides everything; otherwise each screen is checked on its
                 // own.
-                bool want = S.Paused || (S.PauseWhenCovered && Desktop.IsScreenCovered(f.Display.Bounds));
+                bool want = settings.Paused || (settings.PauseWhenCovered && Desktop.IsScreenCovered(f.Display.Bounds));
                 if (want != f.PausedState)
                 {
                     f.PausedState = want;          // only send it when it changes
@@ -164,10 +164,10 @@ namespace WondersWallpaper
                 }
                 // Audio follows only the manual pause, not covering, and only on the first
                 // window; it is sent when that pause changes, even while the screen stays covered.
-                if (forms.IndexOf(f) == 0 && S.Paused != f.AudioPausedState)
+                if (forms.IndexOf(f) == 0 && settings.Paused != f.AudioPausedState)
                 {
-                    f.AudioPausedState = S.Paused;
-                    f.Call("setAudioPaused(" + (S.Paused ? "true" : "false") + ")");
+                    f.AudioPausedState = settings.Paused;
+                    f.Call("setAudioPaused(" + (settings.Paused ? "true" : "false") + ")");
                 }
             }
         }
@@ -177,12 +177,12 @@ namespace WondersWallpaper
             // The old items are disposed with their submenus; the title's bold font is made once.
             foreach (var old in menu.Items.Cast<ToolStripItem>().ToArray()) old.Dispose();
             menu.Items.Clear();
-            // The constructor guarantees S.Scene is in Scenes, so First() finds it.
-            var current = Scenes.First(s => s.id == S.Scene);
+            // The constructor guarantees settings.Scene is in Scenes, so First() finds it.
+            var current = Scenes.First(s => s.id == settings.Scene);
             menu.Items.Add(new ToolStripMenuItem(current.name) { Enabled = false, Font = titleFont ?? (titleFont = new Font(menu.Font, FontStyle.Bold)) });
             menu.Items.Add(Item("Next scene", false, () =>
             {
-                int i = Array.FindIndex(Scenes, s => s.id == S.Scene);
+                int i = Array.FindIndex(Scenes, s => s.id == settings.Scene);
                 SetScene(Scenes[(i + 1) % Scenes.Length].id);
             }));
 
@@ -190,24 +190,24 @@ namespace WondersWallpaper
             foreach (var sc in Scenes)
             {
                 var id = sc.id;
-                scenesMenu.DropDownItems.Add(Item(sc.name, sc.id == S.Scene, () => SetScene(id)));
+                scenesMenu.DropDownItems.Add(Item(sc.name, sc.id == settings.Scene, () => SetScene(id)));
             }
             menu.Items.Add(scenesMenu);
             menu.Items.Add(new ToolStripSeparator());
 
             var timeMenu = new ToolStripMenuItem("Time of day");
-            timeMenu.DropDownItems.Add(Item("Follow my clock", S.FollowClock, () =>
+            timeMenu.DropDownItems.Add(Item("Follow my clock", settings.FollowClock, () =>
             {
-                S.FollowClock = true; S.Save(); CallAll("setHour(-1)");
+                settings.FollowClock = true; settings.Save(); CallAll("setHour(-1)");
             }));
             timeMenu.DropDownItems.Add(new ToolStripSeparator());
             foreach (var t in Times)
             {
                 var hour = t.hour;
                 // Hours are compared with a 0.01 tolerance because they are doubles.
-                timeMenu.DropDownItems.Add(Item(t.name, !S.FollowClock && Math.Abs(S.Hour - hour) < 0.01, () =>
+                timeMenu.DropDownItems.Add(Item(t.name, !settings.FollowClock && Math.Abs(settings.Hour - hour) < 0.01, () =>
                 {
-                    S.FollowClock = false; S.Hour = hour; S.Save();
+                    settings.FollowClock = false; settings.Hour = hour; settings.Save();
                     CallAll("setHour(" + hour.ToString(CultureInfo.InvariantCulture) + ")");
                 }));
             }
@@ -217,21 +217,21 @@ namespace WondersWallpaper
             foreach (var v in Volumes)
             {
                 var vol = v.volume;
-                musicMenu.DropDownItems.Add(Item(v.name, Math.Abs(S.Volume - vol) < 0.01, () => SetVolume(vol)));
+                musicMenu.DropDownItems.Add(Item(v.name, Math.Abs(settings.Volume - vol) < 0.01, () => SetVolume(vol)));
             }
             menu.Items.Add(musicMenu);
 
             var smoothMenu = new ToolStripMenuItem("Smoothness");
-            smoothMenu.DropDownItems.Add(Item("30 frames a second (saves power)", S.Fps == 30, () => SetFps(30)));
-            smoothMenu.DropDownItems.Add(Item("60 frames a second", S.Fps == 60, () => SetFps(60)));
+            smoothMenu.DropDownItems.Add(Item("30 frames a second (saves power)", settings.Fps == 30, () => SetFps(30)));
+            smoothMenu.DropDownItems.Add(Item("60 frames a second", settings.Fps == 60, () => SetFps(60)));
             menu.Items.Add(smoothMenu);
 
             menu.Items.Add(new ToolStripSeparator());
             if (Screen.AllScreens.Length > 1)
-                menu.Items.Add(Item("Show on all displays", S.AllDisplays, () => { S.AllDisplays = !S.AllDisplays; S.Save(); RebuildWindows(); }));
-            menu.Items.Add(Item("Pause when a window covers it", S.PauseWhenCovered, () => { S.PauseWhenCovered = !S.PauseWhenCovered; S.Save(); }));
+                menu.Items.Add(Item("Show on all displays", settings.AllDisplays, () => { settings.AllDisplays = !settings.AllDisplays; settings.Save(); RebuildWindows(); }));
+            menu.Items.Add(Item("Pause when a window covers it", settings.PauseWhenCovered, () => { settings.PauseWhenCovered = !settings.PauseWhenCovered; settings.Save(); }));
             // CheckCovered applies the change now instead of waiting up to a second for the timer.
-            menu.Items.Add(Item(S.Paused ? "Resume" : "Pause", false, () => { S.Paused = !S.Paused; CheckCovered(); }));
+            menu.Items.Add(Item(settings.Paused ? "Resume" : "Pause", false, () => { settings.Paused = !settings.Paused; CheckCovered(); }));
 
             // If the setting cannot be read, the item shows unchecked.
             bool startup = false; try { startup = Settings.StartWithWindows; } catch { }
@@ -254,14 +254,14 @@ namespace WondersWallpaper
 
         private void SetScene(string id)
         {
-            S.Scene = id; S.Save();
+            settings.Scene = id; settings.Save();
             LoadAll();
             icon.Text = "Wonders Wallpaper: " + Scenes.First(s => s.id == id).name;
         }
 
         private void SetFps(int fps)
         {
-            S.Fps = fps; S.Save();
+            settings.Fps = fps; settings.Save();
             CallAll("setFPS(" + fps + ")");
         }
 
@@ -269,8 +269,8 @@ namespace WondersWallpaper
         {
             // The audio flag is part of the URL, so going between silent and audible reloads the
             // pages. Other volume changes are sent live to the first window.
-            bool wasSilent = S.Volume <= 0.001, nowSilent = v <= 0.001;
-            S.Volume = v; S.Save();
+            bool wasSilent = settings.Volume <= 0.001, nowSilent = v <= 0.001;
+            settings.Volume = v; settings.Save();
             if (wasSilent != nowSilent) { LoadAll(); return; }
             if (forms.Count > 0) forms[0].Call("setVolume(" + v.ToString(CultureInfo.InvariantCulture) + ")");
         }
