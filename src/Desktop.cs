@@ -105,7 +105,7 @@ namespace WondersWallpaper
             }
 
             // Windows 11 24H2+ can move the icon view under Progman itself.
-            var workerw2 = FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
+            var progmanWorkerW = FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
             var iconView = FindWindowEx(progman, IntPtr.Zero, "SHELLDLL_DefView", null);
             if (iconView != IntPtr.Zero)
             {
@@ -114,8 +114,8 @@ namespace WondersWallpaper
                 // icon view among Progman's children.
                 SetWindowPos(hwnd, iconView, screenBounds.X - v.X, screenBounds.Y - v.Y,
                     screenBounds.Width, screenBounds.Height, SWP_NOACTIVATE | SWP_SHOWWINDOW);
-                // workerw2 only changes the Mode text.
-                Mode = workerw2 != IntPtr.Zero ? "behind the icons (Progman, Windows 11 24H2+)" : "behind the icons (Progman)";
+                // progmanWorkerW only changes the Mode text.
+                Mode = progmanWorkerW != IntPtr.Zero ? "behind the icons (Progman, Windows 11 24H2+)" : "behind the icons (Progman)";
                 return progman;
             }
 
